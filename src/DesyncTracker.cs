@@ -403,11 +403,12 @@ namespace IncreasedEnemyCount
                 try { locked = me.TargetingSystem ? me.TargetingSystem.LockedCharacter : null; } catch { }
                 Line(locked ? "  LOCKED ON: " + Describe(locked, null) : "  locked on: nothing");
                 var near = new List<KeyValuePair<float, Character>>();
+                var listed = new HashSet<Character>();
                 foreach (EnemyDoubler.CopyInfo ci in s_copies)
                 {
                     foreach (Character c in new [] { ci.Clone, ci.Original })
                     {
-                        if (c && c.gameObject.activeInHierarchy) near.Add(new KeyValuePair<float, Character>(Vector3.Distance(c.transform.position, me.transform.position), c));
+                        if (c && c.gameObject.activeInHierarchy && listed.Add(c)) near.Add(new KeyValuePair<float, Character>(Vector3.Distance(c.transform.position, me.transform.position), c));
                     }
                 }
                 // Ascending distance; only the first eight are written.

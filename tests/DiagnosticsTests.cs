@@ -34,7 +34,7 @@ public class DiagnosticsTests
     [Fact]
     public void DesyncLogLivesFromSwitchOnToSwitchOff()
     {
-        Run.Start();
+        Run.Start("[Multipliers]\nStandardEnemies = 3\n");
         string path = Path.Combine(Run.Root, DesyncTracker.FILE_NAME);
         Plugin.DesyncTracker.Value = true;
         Scene area = Host.NewArea("Forest", 5);
@@ -42,6 +42,11 @@ public class DiagnosticsTests
         wolf.Visuals = wolf.gameObject.AddComponent<CharacterVisuals>();
         wolf.Visuals.HeadTrans = new GameObject("Head").transform;
         wolf.Visuals.HeadTrans.position = new Vector3(9f, 1f, 0f);
+        var me = new GameObject("Me").AddComponent<Character>();
+        me.transform.position = new Vector3(1f, 0f, 0f);
+        me.SetUID(new UID("player"));
+        me.CharacterUI = me.gameObject.AddComponent<CharacterUI>();
+        CharacterManager.Instance.AddCharacter(me);
         SceneManager.Loaded(area);
         Input.Press(KeyCode.F8);
         EngineLoop.Run(3f);
@@ -53,6 +58,9 @@ public class DiagnosticsTests
         Assert.Contains("More Enemies desync log", log);
         Assert.Contains("EVENT AREA Forest:", log);
         Assert.Contains("SNAPSHOT: snapshot key pressed on this machine (snapshot 1)", log);
+        string near = log.Split('\n').First(l => l.Contains("nearest to me:"));
+        Assert.Equal(3, near.Split(';').Length - 1);
+        Assert.Equal(2, near.Split(" uid=Wolf_101 ").Length);
         Assert.Contains("DRIFT original [head 9.0 m from root]", log);
         Assert.Contains("UNITY Error: boom", log);
         Assert.EndsWith("Tracker switched off." + System.Environment.NewLine, log);
