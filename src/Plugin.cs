@@ -245,9 +245,9 @@ namespace IncreasedEnemyCount
             SceneManager.sceneLoaded += m_doubler.OnSceneLoaded;
             SceneManager.sceneUnloaded += m_doubler.OnSceneUnloaded;
 
-            // Passing a type to PatchAll applies only the patch methods in Patches; this comes
+            // A class processor for one type applies only the patch methods in Patches; this comes
             // after all bindings, so the patches never see an unbound entry.
-            new Harmony(GUID).PatchAll(typeof(Patches));
+            new Harmony(GUID).CreateClassProcessor(typeof(Patches)).Patch();
             // The startup line includes the string form of the current enemy settings, so a shared
             // log shows the values in use.
             Log.LogMessage($"{NAME} {VERSION} loaded. {EnemySettings.FromConfig()}.");
