@@ -213,7 +213,7 @@ namespace IncreasedEnemyCount
             header.AppendLine();
             header.AppendLine("==================================================================");
             header.AppendLine("More Enemies desync log, started " + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " UTC (local time " + DateTime.Now.ToString("HH:mm", CultureInfo.InvariantCulture) + ")");
-            header.AppendLine("Mod More Enemies 1.3.0, sync protocol 6, Unity " + Application.unityVersion + ", game language " + Safe(() => LocalizationManager.Instance.CurrentLanguage));
+            header.AppendLine("Mod " + Plugin.NAME + " " + Plugin.VERSION + ", sync protocol " + NetSync.PROTOCOL + ", Unity " + Application.unityVersion + ", game language " + Safe(() => LocalizationManager.Instance.CurrentLanguage));
             // Offline the player count is written as 1.
             header.AppendLine("Session: " + (NetSync.IsOnline ? (PhotonNetwork.isMasterClient ? "online, HOST" : "online, CLIENT") : "single-player / offline") + ", " + string.Format("players {0}, scene {1}", NetSync.IsOnline ? PhotonNetwork.playerList.Length : 1, SceneManager.GetActiveScene().name));
             header.AppendLine("Settings here: " + SafeSettings() + " (co-op uses the host's; each AREA line says which were used)");
@@ -375,7 +375,7 @@ namespace IncreasedEnemyCount
                 foreach (PluginInfo info in Chainloader.PluginInfos.Values)
                 {
                     if (info == null || info.Metadata == null) continue;
-                    if (info.Metadata.GUID == "drabevio.increasedenemycount") continue;
+                    if (info.Metadata.GUID == Plugin.GUID) continue;
                     list.Add(info.Metadata.Name + " " + info.Metadata.Version);
                 }
                 list.Sort(StringComparer.OrdinalIgnoreCase);
