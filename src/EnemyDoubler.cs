@@ -727,8 +727,8 @@ namespace IncreasedEnemyCount
         /// </summary>
         private static void RegisterWithSquad(GameObject cloneGO, Character original)
         {
-            AISquadMember querySquadChild = cloneGO.GetComponent<AISquadMember>();
-            if (!querySquadChild) return; // not a squad member; loner unit
+            AISquadMember member = cloneGO.GetComponent<AISquadMember>();
+            if (!member) return; // not a squad member; loner unit
 
             AISquad squad = null;
             for (Transform t = original.transform.parent; t && !squad; t = t.parent)
@@ -740,12 +740,12 @@ namespace IncreasedEnemyCount
             if (squad.MemberCount == 0) return;
 
             // The member and its AI both point at the squad before the squad adds the member.
-            querySquadChild.AISquad = squad;
+            member.AISquad = squad;
 
-            CharacterAI querySquadAI = cloneGO.GetComponent<CharacterAI>();
+            CharacterAI memberAI = cloneGO.GetComponent<CharacterAI>();
 
-            if (querySquadAI) querySquadAI.AISquad = squad;
-            squad.AddCharAI(querySquadChild);
+            if (memberAI) memberAI.AISquad = squad;
+            squad.AddCharAI(member);
         }
 
         /// <summary>
@@ -1136,9 +1136,7 @@ namespace IncreasedEnemyCount
             for (int i = m_records.Count - 1; i >= 0; i--)
             {
                 CloneRecord r = m_records[i];
-                bool cloneGone = !r.Clone;
-                bool originalGone = !r.Original;
-                if (!cloneGone && !originalGone) continue;
+                if (r.Clone && r.Original) continue;
 
                 if (r.CloneUID != null) m_recordsByCloneUID.Remove(r.CloneUID);
                 m_records.RemoveAt(i);
