@@ -214,7 +214,7 @@ namespace IncreasedEnemyCount
                     StandardMultiplier = int.Parse(f[2], c),
                     UniqueMultiplier = int.Parse(f[3], c),
                     BossMultiplier = int.Parse(f[4], c),
-                    MaxMultiplier = Math.Min(100, Math.Max(2, int.Parse(f[5], c))),
+                    MaxMultiplier = Math.Min(Plugin.MAX_MULTIPLIER_CEILING, Math.Max(2, int.Parse(f[5], c))),
                     Spacing = float.Parse(f[6], c),
                     ExcludedNames = f[7],
                     IncludedNames = f[8],
